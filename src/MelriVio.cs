@@ -92,7 +92,7 @@ namespace MellaDex
                 fusion = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LabFusion");
                 // The (float, bool) overload is requested explicitly; without Fusion, FT returns
                 // null, so knockout is null and the method returns without a warning.
-                MethodInfo knockout = FT("LocalRagdoll")?.GetMethod("Knockout", Static | AnyMember, null, new Type[] { typeof(float), typeof(bool) }, null);
+                MethodInfo knockout = FT("LocalRagdoll")?.GetMethod("Knockout", AnyMember, null, new Type[] { typeof(float), typeof(bool) }, null);
                 if (knockout == null)
                 {
                     if (fusion != null) LoggerInstance.Warning("Fusion Knockout(float, bool) not found - Ignore Auto Wake is off.");
@@ -422,7 +422,7 @@ namespace MellaDex
         /// </summary>
         private static object FGet(string type, string prop)
         {
-            return FT(type)?.GetProperty(prop, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
+            return FT(type)?.GetProperty(prop, Static)?.GetValue(null);
         }
         /// <summary>
         /// Writes a static property of any visibility; a missing type or property makes this do
@@ -430,7 +430,7 @@ namespace MellaDex
         /// </summary>
         private static void FSet(string type, string prop, object value)
         {
-            FT(type)?.GetProperty(prop, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.SetValue(null, value);
+            FT(type)?.GetProperty(prop, Static)?.SetValue(null, value);
         }
 
         // While ragdolled, move the controller rig so its head matches the body's head.
