@@ -60,8 +60,8 @@ namespace MellaDex
         private static MelonPreferences_Entry<bool> exitSeat;
         private static MelonPreferences_Entry<bool> reloadOn;
         /// <summary>
-        /// The LabFusion assembly, or null when it is not loaded; FT, FGet and FSet all depend on
-        /// it.
+        /// The LabFusion assembly, or null when it is not loaded; FusionType, GetFusionProperty and
+        /// SetFusionProperty all depend on it.
         /// </summary>
         private static Assembly fusion;
 
@@ -90,9 +90,9 @@ namespace MellaDex
             try
             {
                 fusion = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "LabFusion");
-                // The (float, bool) overload is requested explicitly; without Fusion, FT returns
-                // null, so knockout is null and the method returns without a warning.
-                MethodInfo knockout = FT("LocalRagdoll")?.GetMethod("Knockout", AnyMember, null, new Type[] { typeof(float), typeof(bool) }, null);
+                // The (float, bool) overload is requested explicitly; without Fusion, FusionType
+                // returns null, so knockout is null and the method returns without a warning.
+                MethodInfo knockout = FusionType("LocalRagdoll")?.GetMethod("Knockout", AnyMember, null, new Type[] { typeof(float), typeof(bool) }, null);
                 if (knockout == null)
                 {
                     if (fusion != null) LoggerInstance.Warning("Fusion Knockout(float, bool) not found - Ignore Auto Wake is off.");
@@ -313,7 +313,7 @@ namespace MellaDex
         /// </summary>
         private static void RagdollLimp(RigManager rm)
         {
-            MethodInfo toggle = FT("LocalRagdoll")?.GetMethod("ToggleRagdoll", Static, null, new Type[] { typeof(bool) }, null);
+            MethodInfo toggle = FusionType("LocalRagdoll")?.GetMethod("ToggleRagdoll", Static, null, new Type[] { typeof(bool) }, null);
             if (toggle != null)
             {
                 toggle.Invoke(null, new object[] { true });
@@ -359,9 +359,9 @@ namespace MellaDex
         private static bool KnockoutPrefix(object[] __args)
         {
             if (!Player.RigManager) return true;
-            if (exitSeat.Value && !(FGet("LocalRagdoll", "KnockedOut") is bool knocked && knocked)) ExitVehicle(Player.RigManager);
+            if (exitSeat.Value && !(GetFusionProperty("LocalRagdoll", "KnockedOut") is bool knocked && knocked)) ExitVehicle(Player.RigManager);
             if (!ignoreWake.Value) return true;
-            if (FGet("LocalRagdoll", "KnockedOut") is bool running && running) return false;
+            if (GetFusionProperty("LocalRagdoll", "KnockedOut") is bool running && running) return false;
             MelonCoroutines.Start(Knockout((float)__args[0], (bool)__args[1]));
             return false;
         }
@@ -373,11 +373,11 @@ namespace MellaDex
         /// </summary>
         private static IEnumerator Knockout(float length, bool blind)
         {
-            FT("LocalPlayer")?.GetMethod("ReleaseGrips", Static, null, Type.EmptyTypes, null)?.Invoke(null, null);
+            FusionType("LocalPlayer")?.GetMethod("ReleaseGrips", Static, null, Type.EmptyTypes, null)?.Invoke(null, null);
             RagdollLimp(Player.RigManager);
-            FSet("LocalVision", "Blind", blind);
-            FSet("LocalVision", "BlindColor", Color.black);
-            FT("LocalRagdoll")?.GetField("_knockedOut", Static)?.SetValue(null, true);
+            SetFusionProperty("LocalVision", "Blind", blind);
+            SetFusionProperty("LocalVision", "BlindColor", Color.black);
+            FusionType("LocalRagdoll")?.GetField("_knockedOut", Static)?.SetValue(null, true);
             // The fade covers at most the last 10 seconds: for length 30, the view stays black for
             // 20 seconds, then fades over 10; for length 4, it fades over all 4; for length 0,
             // eyeLength is 0.01 and the loop never runs.
@@ -390,12 +390,12 @@ namespace MellaDex
                 // longer: halfway through, p is 0.5 and the colour is only 0.125 of the way to
                 // clear.
                 float p = Mathf.Max(t - eyeStart, 0f) / eyeLength;
-                FSet("LocalVision", "BlindColor", Color.Lerp(Color.black, Color.clear, Mathf.Pow(p, 3f)));
+                SetFusionProperty("LocalVision", "BlindColor", Color.Lerp(Color.black, Color.clear, Mathf.Pow(p, 3f)));
                 yield return null;
             }
-            FT("LocalRagdoll")?.GetField("_knockedOut", Static)?.SetValue(null, false);
-            FSet("LocalVision", "Blind", false);
-            FSet("LocalVision", "BlindColor", Color.black);
+            FusionType("LocalRagdoll")?.GetField("_knockedOut", Static)?.SetValue(null, false);
+            SetFusionProperty("LocalVision", "Blind", false);
+            SetFusionProperty("LocalVision", "BlindColor", Color.black);
 
             RigManager rm = Player.RigManager;
             if (!rm) yield break;
@@ -413,24 +413,24 @@ namespace MellaDex
         /// Looks up a type in the LabFusion.Player namespace; null when Fusion is absent or the
         /// type is missing.
         /// </summary>
-        private static Type FT(string name)
+        private static Type FusionType(string name)
         {
             return fusion?.GetType("LabFusion.Player." + name);
         }
         /// <summary>
         /// Reads a static property of any visibility; a missing type or property gives null.
         /// </summary>
-        private static object FGet(string type, string prop)
+        private static object GetFusionProperty(string type, string prop)
         {
-            return FT(type)?.GetProperty(prop, Static)?.GetValue(null);
+            return FusionType(type)?.GetProperty(prop, Static)?.GetValue(null);
         }
         /// <summary>
         /// Writes a static property of any visibility; a missing type or property makes this do
         /// nothing.
         /// </summary>
-        private static void FSet(string type, string prop, object value)
+        private static void SetFusionProperty(string type, string prop, object value)
         {
-            FT(type)?.GetProperty(prop, Static)?.SetValue(null, value);
+            FusionType(type)?.GetProperty(prop, Static)?.SetValue(null, value);
         }
 
         // While ragdolled, move the controller rig so its head matches the body's head.
