@@ -508,8 +508,8 @@ namespace MellaDex
         /// One cache per hand, so each hand's gun and magazine lookup is redone only when it grabs
         /// a different host.
         /// </summary>
-        private readonly HeldMag left = new HeldMag();
-        private readonly HeldMag right = new HeldMag();
+        private readonly HeldItem left = new HeldItem();
+        private readonly HeldItem right = new HeldItem();
 
         /// <summary>
         /// Native pointers of the pair being timed; zero means no candidate.
@@ -741,7 +741,7 @@ namespace MellaDex
         }
 
         // Remembers the gun or magazine held in one hand.
-        private class HeldMag
+        private class HeldItem
         {
             /// <summary>
             /// Pointer of the last host seen; an unchanged host keeps its Gun and Mag, so a
